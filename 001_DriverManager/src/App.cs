@@ -60,7 +60,7 @@ namespace DriverManager
 
         private void Manager_ProgressReport(object sender, ActionReportEventArgs e)
         {
-            if (e.Args.ActionType == ActionType.Information)
+            if (e.Args.ActionType == ActionType.Info)
             {
                 logger.Info(e.Args.ActionDescription);
             }
@@ -193,7 +193,7 @@ namespace DriverManager
             logger.Info("Installing driver...");
 
             var op = driverManager.Install(cameraFolder, useSelfSigned);
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Driver installation failed.");
                 return false;
@@ -209,7 +209,7 @@ namespace DriverManager
         private Boolean ReloadMediaSource()
         {
             var op = frameServerManager.Stop();
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Could not stop the Frame Server. The previous media source stays loaded until the Frame Server restarts or the machine reboots.");
             }
@@ -221,7 +221,7 @@ namespace DriverManager
             logger.Info("Uninstalling driver...");
 
             var op = driverManager.Uninstall();
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Driver uninstallation failed.");
                 return false;
@@ -236,14 +236,14 @@ namespace DriverManager
             logger.Info("Installing service...");
 
             var op = serviceManager.Install(serviceFolder);
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Service installation failed.");
                 return false;
             }
 
             op = serviceManager.Start();
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Service installation failed.");
                 return false;
@@ -260,7 +260,7 @@ namespace DriverManager
 
             serviceManager.Stop();
             var op = serviceManager.Uninstall();
-            if (op == OperationResult.Error)
+            if (op == OperationResult.Failure)
             {
                 logger.Error("Service uninstallation failed.");
                 return false;

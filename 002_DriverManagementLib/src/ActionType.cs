@@ -1,0 +1,8 @@
+namespace DriverManagementLib
+{
+    public enum ActionType
+    {
+        Info,
+        Error
+    }
+}

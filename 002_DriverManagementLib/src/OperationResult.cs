@@ -1,0 +1,10 @@
+namespace DriverManagementLib
+{
+    public enum OperationResult
+    {
+        Success,
+        Failure,
+        Exist,
+        NotExist
+    }
+}
