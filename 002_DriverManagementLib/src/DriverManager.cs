@@ -72,6 +72,12 @@ namespace DriverManagementLib
                         OnActionReport(new ActionReport(ActionType.Info, "Self signed certificate is now allowed. Removing."));
                         certificates.Remove(exclusion);
                     }
+
+                    //only certificates that chain to a trusted root are allowed, the catalog holds the intermediates
+                    var chain = new X509Chain();
+                    chain.ChainPolicy.ExtraStore.Import(extractedCat);
+                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreEndRevocationUnknown;
+                    certificates.RemoveAll(x => !chain.Build(x));
                    
                 }
                 
@@ -342,6 +348,7 @@ namespace DriverManagementLib
                    NativeMethods.INSTALLFLAG_FORCE | NativeMethods.INSTALLFLAG_NONINTERACTIVE, ref rebootRequired))
                 {
                    OnActionReport(new ActionReport(ActionType.Error, "Failed to install driver on top of unknown device."));
+                   NativeMethods.SetupDiRemoveDevice(deviceInfoSet, ref devInfoData);
                    return OperationResult.Failure;
                 }
 
@@ -545,7 +552,7 @@ namespace DriverManagementLib
                             continue;
                         }
 
-                        //I decided to not using CertificateChains since this is a certificate from catalog. We don't need it.
+                        //Chains are checked in Install, where the certificate type is known.
                         extractedCertificates.Add(new X509Certificate2(pCertContext));
 
                         OnActionReport(new ActionReport(ActionType.Info, "Extracted certificate: " + sb.ToString()));
