@@ -51,11 +51,10 @@ namespace DriverManagementLib
                 }
                 else if(result == OperationResult.Failure)
                 {
-                    result = OperationResult.Failure;
                     return result;
                 }
                
-                FileUtils.CopyFilesToDirectory(System.IO.Directory.GetFiles(sourceDirectory), driverFolder);
+                FileUtils.CopyFilesToDirectory(Directory.GetFiles(sourceDirectory), driverFolder);
 
                 
                 if (!ExtractCertificatesFromCatalog(extractedCat, out var certificates))
@@ -170,8 +169,7 @@ namespace DriverManagementLib
             var driverFolder = Path.Combine(programFolder, DRIVERFOLDERNAME);
             var destInf = Path.Combine(driverFolder, INFOFILENAME);
 
-            var result = SetDeviceState(destInf, true);
-            return result;
+            return SetDeviceState(destInf, true);
         }
 
         public OperationResult DisableDevice()
@@ -180,8 +178,7 @@ namespace DriverManagementLib
             var driverFolder = Path.Combine(programFolder, DRIVERFOLDERNAME);
             var destInf = Path.Combine(driverFolder, INFOFILENAME);
 
-            var result = SetDeviceState(destInf, false);
-            return result;
+            return SetDeviceState(destInf, false);
         }
 
         #endregion
@@ -279,7 +276,7 @@ namespace DriverManagementLib
         {
 
             // Read driver version information from the DLL
-            string driverVersion = FileUtils.GetFileVersion(System.IO.Path.Combine(Path.GetDirectoryName(infPath), "talnotroCameraDriver.dll"));
+            string driverVersion = FileUtils.GetFileVersion(Path.Combine(Path.GetDirectoryName(infPath), "talnotroCameraDriver.dll"));
             OnActionReport(new ActionReport(ActionType.Info, "Starting driver installation... Driver version " + driverVersion));
 
 
@@ -555,7 +552,7 @@ namespace DriverManagementLib
                         //Chains are checked in Install, where the certificate type is known.
                         extractedCertificates.Add(new X509Certificate2(pCertContext));
 
-                        OnActionReport(new ActionReport(ActionType.Info, "Extracted certificate: " + sb.ToString()));
+                        OnActionReport(new ActionReport(ActionType.Info, "Extracted certificate: " + issuer));
                     }
                 }
 
