@@ -60,19 +60,19 @@ namespace DriverManagementLib
             {
                 try
                 {
-                    using (var controller = new ServiceController(SERVICENAMES[0]))
+                    using (var monitorController = new ServiceController(SERVICENAMES[0]))
                     {
-                        using (var controller2 = new ServiceController(SERVICENAMES[1]))
+                        using (var frameServerController = new ServiceController(SERVICENAMES[1]))
                         {
-                            if (controller2.Status != ServiceControllerStatus.Stopped)
+                            if (frameServerController.Status != ServiceControllerStatus.Stopped)
                             {
-                                if (controller.Status == ServiceControllerStatus.StopPending)
+                                if (monitorController.Status == ServiceControllerStatus.StopPending)
                                 {
-                                    controller.WaitForStatus(ServiceControllerStatus.Stopped, STOPTIMEOUT);
+                                    monitorController.WaitForStatus(ServiceControllerStatus.Stopped, STOPTIMEOUT);
                                 }
-                                if (controller.Status == ServiceControllerStatus.Stopped)
+                                if (monitorController.Status == ServiceControllerStatus.Stopped)
                                 {
-                                    controller.Start();
+                                    monitorController.Start();
                                 }
                             }
                         }
